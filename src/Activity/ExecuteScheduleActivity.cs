@@ -1,0 +1,268 @@
+using ActivitiesInterface;
+using CommLayerInterface;
+using DeviceLayerInterface;
+using NetworkLayout;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Traceability;
+using Utility;
+
+namespace Scheduler.Activity
+{
+    /// <summary>
+    /// Runs the schedules loaded by the load step against the root of the current network layout,
+    /// logging each query result and finishing the step once the recurring schedule reports its
+    /// state change.
+    /// </summary>
+    public class ExecuteScheduleActivity : ActivitiesInterface.Activity
+    {
+        private const string COMMAND_TYPE_NAME = "Query";
+        private readonly IExecuteScheduleActivityContent _activityContent;
+        private ScheduleExecutor _runningExecutor;
+        private Dictionary<ScheduleFileTypes, ScheduleExecutor> _schedulersExecutor;
+        private readonly WaitPulse _waitPulse = new WaitPulse();
+
+        public ExecuteScheduleActivity(IExecuteScheduleActivityContent activityContent, bool waitForUserInput)
+            : base(activityContent, waitForUserInput)
+        {
+            _activityContent = activityContent;
+        }
+
+        public override string Name => SchedulerResources.Executing;
+
+        #region Overrided methods
+
+        /// <summary>
+        /// Assumes ResetActivity has run; before that the executor dictionary is null.
+        /// </summary>
+        protected override void HandleTermination()
+        {
+            foreach (var item in _schedulersExecutor.Values)
+            {
+                item.Stop();
+            }
+        }
+
+        protected override void ResetActivity()
+        {
+            // Rebuilds one executor per loaded schedule each time the step is reset, so a rerun
+            // never reuses event subscriptions from an earlier run.
+            _activityContent.SetCurrentStep(Enum.GetName(typeof(SchedulerActivityStep), SchedulerActivityStep.ExecutingSchedulerFile));
+            _schedulersExecutor = new Dictionary<ScheduleFileTypes, ScheduleExecutor>();
+
+            foreach (KeyValuePair<ScheduleFileTypes, Schedule> item in _activityContent.Schedules)
+            {
+                var schedulerExecutor = new ScheduleExecutor(_activityContent.CommunicationManager, _activityContent.DevLayer, new NullTraceabilityController())
+                {
+                    Schedule = item.Value
+                };
+                _schedulersExecutor.Add(item.Key, schedulerExecutor);
+            }
+        }
+
+        protected override void RunActivity()
+        {
+            // With no schedules at all the step finishes as unsuccessful.
+            if (_activityContent.Schedules != null)
+            {
+                foreach (KeyValuePair<ScheduleFileTypes, ScheduleExecutor> item in _schedulersExecutor)
+                {
+                    // The pulse is reset before each schedule so a pulse from an earlier schedule
+                    // cannot release the wait below.
+                    _waitPulse.Reset();
+
+                    switch (item.Key)
+                    {
+                        // A one-shot schedule is started and the loop moves on without waiting.
+                        case ScheduleFileTypes.SingleShot:
+                            RunSchedule(item.Value);
+                            break;
+
+                        case ScheduleFileTypes.Schedule:
+                            // Only the recurring schedule sets the executor whose query ids filter
+                            // the logged results.
+                            _runningExecutor = item.Value;
+                            RunSchedule(item.Value);
+                            // Blocks until the state-changed handler pulses for the last executor
+                            // in the dictionary.
+                            _waitPulse.Wait();
+                            break;
+                    }
+                }
+            }
+            else
+            {
+                RunSchedule(false);
+            }
+        }
+
+        #endregion Overrided methods
+
+        #region Private methods
+
+        /// <summary>
+        /// Subscribes the handlers before starting so no early event is missed; they are removed
+        /// only when the step finishes.
+        /// </summary>
+        private void RunSchedule(ScheduleExecutor schedule)
+        {
+            schedule.ScheduleStateChanged += OnScheduleStateChanged;
+            schedule.ScheduleItemExecuted += OnScheduleExecuted;
+
+            try
+            {
+                schedule.Start(_activityContent.CommunicationManager.GetNetworkLayout(_activityContent.CommunicationManager.CurrentCommType).Root);
+                _activityContent.SetCurrentStep(Enum.GetName(typeof(SchedulerActivityStep), SchedulerActivityStep.WaitForSchedulerFilesExecutionToFinish));
+            }
+            catch (Exception ex)
+            {
+                InvokeLoggableEvent(string.Format(SchedulerResources.LogSchedulerFileHasFailed, ex.Message), LoggableEventArgs.Levels.Error);
+                switch (ex)
+                {
+                    // A stopped executor marks the step aborted but does not finish it here.
+                    case StoppedException _:
+                        _activityContent.LastExitCode = ExitCode.Aborted;
+                        break;
+
+                    // An unconvertible command value in the file reports an invalid schedule file
+                    // and finishes the step as failed.
+                    case ConversionToBytesFromStringFailedException _:
+                        _activityContent.StepAndGuiMessage = new Tuple<string, string>(Enum.GetName(typeof(SchedulerActivityStep), SchedulerActivityStep.ExecutingSchedulerFile), Languages.Languages.PrefixWithErrorNumber(Languages.Resources.ComponentStrings.Scheduler_Activity_ExecuteScheduleActivity_InvalidSchedulerFile));
+                        RunSchedule(false);
+                        break;
+
+                    default:
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Maps a command result to its log text; any value not listed falls back to the enum name.
+        /// </summary>
+        private string ConvertResultToStringMessage(Result result)
+        {
+            string stringResult = result.ToString();
+
+            switch (result)
+            {
+                case Result.Fail:
+                    stringResult = SchedulerResources.LogScheduleResultFailedString;
+                    break;
+
+                case Result.Nack:
+                    stringResult = SchedulerResources.LogScheduleResultNackString;
+                    break;
+
+                case Result.NotImplemented:
+                    stringResult = SchedulerResources.LogScheduleResultNotImplementedString;
+                    break;
+
+                case Result.InvalidAttribute:
+                    stringResult = SchedulerResources.LogScheduleResultNotInvalidAttributeString;
+                    break;
+
+                case Result.TimeoutError:
+                    stringResult = SchedulerResources.LogScheduleResultNotTimeoutErrorString;
+                    break;
+
+                case Result.Ok:
+                    stringResult = SchedulerResources.LogScheduleResultNotOKString;
+                    break;
+
+                case Result.None:
+                    stringResult = SchedulerResources.LogScheduleResultNotNoneString;
+                    break;
+
+                case Result.Busy:
+                    stringResult = SchedulerResources.LogScheduleResultNotBusyString;
+                    break;
+            }
+            return stringResult;
+        }
+
+        /// <summary>
+        /// Busy-waits while schedule output is disabled, so the event thread is held until it is
+        /// enabled again.
+        /// </summary>
+        private void OnScheduleStateChanged(object sender, EventArgs eventArgs)
+        {
+            while (!_activityContent.ScheduleOutputEnabled) { }
+
+            // Only the last executor in the dictionary releases the wait in RunActivity.
+            if (sender == _schedulersExecutor.Last().Value)
+            {
+                _waitPulse.Pulse();
+            }
+
+            // Any state change from any executor finishes the step as successful and detaches all
+            // handlers.
+            RunSchedule(true);
+        }
+
+        private bool IsFactoryModeCommand(int cmdId)
+        {
+            return IsQuery(cmdId);
+        }
+
+        /// <summary>
+        /// A result is logged only when its command id is among the running executor's query
+        /// commands.
+        /// </summary>
+        private bool IsQuery(int cmdId)
+        {
+            IEnumerable<int> idCommands = _runningExecutor.GetCommandIds(COMMAND_TYPE_NAME);
+            return idCommands.Contains(cmdId);
+        }
+
+        private void OnScheduleExecuted(object sender, ScheduleItemExecutedEventArgs e)
+        {
+            // With no recurring schedule loaded, _runningExecutor is null, so this call needs a
+            // schedule of that type.
+            bool isFactoryCommand = IsFactoryModeCommand(e.CmdId);
+            while (!_activityContent.ScheduleOutputEnabled) { }
+
+            if (isFactoryCommand)
+            {
+                string cmd, data;
+                cmd = data = string.Empty;
+                if (e.Result == Result.Ok)
+                {
+                    cmd = e.CmdName;
+                    // A successful query with no data is logged with an empty data field.
+                    data = e.Data == null ? string.Empty : Conversion.ParseByteArrayToHexString(e.Data);
+                    InvokeLoggableEvent(string.Format(SchedulerResources.LogScheduleResultOKMessage, cmd, ConvertResultToStringMessage(e.Result), data));
+                }
+                else
+                {
+                    cmd = e.CmdName;
+                    InvokeLoggableEvent(string.Format(SchedulerResources.LogScheduleResultErrorMessage, cmd, ConvertResultToStringMessage(e.Result)));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Detaches the handlers from every executor before finishing, so late events cannot finish
+        /// the step twice.
+        /// </summary>
+        private void RunSchedule(bool success)
+        {
+            foreach (KeyValuePair<ScheduleFileTypes, ScheduleExecutor> item in _schedulersExecutor)
+            {
+                item.Value.ScheduleStateChanged -= OnScheduleStateChanged;
+                item.Value.ScheduleItemExecuted -= OnScheduleExecuted;
+            }
+            if (success)
+            {
+                InvokeDone(new SuccessPurpose());
+            }
+            else
+            {
+                FinishAsUnsuccessful();
+            }
+        }
+
+        #endregion Private methods
+    }
+}

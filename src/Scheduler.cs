@@ -1,0 +1,523 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Resources;
+using System.Xml.Serialization;
+using CommLayerInterface;
+using FileHandler;
+using NetworkLayout;
+
+namespace Scheduler
+{
+    public class ScheduleStoppedEventArgs : EventArgs
+    {
+        public ScheduleStoppedEventArgs(string message)
+        {
+            Message = message;
+        }
+
+        public string Message { get; }
+    }
+
+
+    public class ScheduleItemExecutedEventArgs : EventArgs
+    {
+        public ScheduleItemExecutedEventArgs(string cmdType, string cmdName, int cmdId, byte[] data,
+            Result result)
+        {
+            CmdType = cmdType;
+            CmdName = cmdName;
+            CmdId = cmdId;
+            Data = data;
+            Result = result;
+        }
+
+        public string CmdType { get; }
+        public string CmdName { get; }
+        public int CmdId { get; }
+        public byte[] Data { get; }
+        public Result Result { get; }
+    }
+
+    public class TransactionIdData
+    {
+        public TransactionIdData(int transactionId, ScheduleItem item)
+        {
+            TransactionId = transactionId;
+            TransactionItem = item;
+        }
+
+        public int TransactionId { get; }
+        public ScheduleItem TransactionItem { get; }
+    }
+
+
+    [XmlInclude(typeof(EndForItem))]
+    [XmlInclude(typeof(BeginForItem))]
+    [XmlInclude(typeof(DcItem))]
+    [XmlInclude(typeof(CmdItem))]
+    public abstract class ScheduleItem
+    {
+        protected ScheduleItem()
+        {
+            AddressType = AddressType.LogicalAddress;
+            Address = string.Empty;
+            TimeOut = 15;
+        }
+
+        [XmlAttribute(AttributeName = "UseStartTime")] public bool UseStartTime { get; set; }
+
+        [XmlAttribute(AttributeName = "StartTime")]
+        public DateTime StartTime { get; set; }
+
+        [XmlAttribute(AttributeName = "TimeOut")]
+        public int TimeOut { get; set; }
+
+        [XmlAttribute(AttributeName = "Address")]
+        public string Address { get; set; }
+
+        [XmlAttribute(AttributeName = "AddressType")]
+        public AddressType AddressType { get; set; }
+
+        [XmlIgnore] public string Response { get; set; }
+
+        public virtual bool IsValid() => true;
+
+        #region PropertyChanged
+
+        public event EventHandler PropertyChanged;
+
+        public void InvokePropertyChanged(object sender, EventArgs e)
+        {
+            PropertyChanged?.Invoke(sender, e);
+        }
+
+        #endregion
+    }
+
+
+    public class ParseErrorEventArgs : EventArgs
+    {
+        public ParseErrorEventArgs(string message)
+        {
+            ErrorMessage = message;
+        }
+
+        public string ErrorMessage { get; private set; }
+    }
+
+    public partial class ScheduleFileHandler
+    {
+        private readonly INonStaticFileAccessor _fileAccessor;
+
+        public ScheduleFileHandler(INonStaticFileAccessor fileAccessor)
+        {
+            _fileAccessor = fileAccessor;
+        }
+
+
+        public void SaveToFile(string filePath, Schedule scheduleToSave, FileExtension fileExtension)
+        {
+            if (fileExtension == FileExtension.Mos)
+            {
+                SaveMosFile(filePath, scheduleToSave);
+            }
+            else
+            {
+                SaveXmlFile(filePath, scheduleToSave);
+            }
+        }
+
+        public Schedule Load(string filePath, bool showMemoryBankDetails, Dictionary<int, string> commandsDictionary)
+        {
+            var loadAction = DetermineFileType(filePath);
+
+            Schedule returnValue = null;
+
+            try
+            {
+                try
+                {
+                    returnValue = (Schedule) loadAction(filePath, typeof(Schedule));
+                    returnValue.CommandsDictionary = commandsDictionary;
+                    returnValue.ShowMemoryBankDetails = showMemoryBankDetails;
+                }
+                catch (InvalidOperationException)
+                {
+                    //This could possibly be an old save file.
+                    //we will attempt to open it with the old format.
+                    var loadedList = (List<ScheduleItem>) _fileAccessor.Load(filePath, typeof(List<ScheduleItem>));
+                    returnValue = new Schedule(showMemoryBankDetails, commandsDictionary) {FileVersion = 0};
+                    foreach (var scheduleItem in loadedList)
+                    {
+                        returnValue.ScheduleItems.AddLast(scheduleItem);
+                    }
+                }
+            }
+            finally
+            {
+                if (returnValue != null)
+                {
+                    returnValue.Upgrade();
+                    returnValue.ParseMemoryBankDetails();
+                    returnValue.UpdateCommandNames();
+                }
+            }
+
+            return returnValue;
+        }
+
+        private FileExtension GetFileType(string filePath)
+        {
+            var strExtension = Path.GetExtension(filePath);
+
+            if (string.IsNullOrEmpty(strExtension))
+                throw new FileFormatException();
+
+            strExtension = strExtension.Replace(".", string.Empty);
+
+            if (strExtension.Equals(FileExtension.Mos.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture)))
+            {
+                return FileExtension.Mos;
+            }
+            return FileExtension.Xml;
+        }
+
+        public enum FileExtension
+        {
+            Xml,
+            Mos
+        }
+
+        private void SaveXmlFile(string filePath, Schedule schedule)
+        {
+            _fileAccessor.SaveObjectToXml(filePath, schedule, schedule.GetType());
+        }
+
+        private void SaveMosFile(string filePath, Schedule schedule)
+        {
+            _fileAccessor.SerializeObjectAndEncrypt(schedule, filePath);
+        }
+    }
+}
+
+namespace Scheduler
+{
+
+
+
+    [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
+    [DebuggerNonUserCode]
+    internal class SchedulerResources
+    {
+        private static ResourceManager resourceMan;
+
+        private static CultureInfo resourceCulture;
+
+        internal SchedulerResources()
+        {
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static ResourceManager ResourceManager
+        {
+            get
+            {
+                if (SchedulerResources.resourceMan == null)
+                {
+                    SchedulerResources.resourceMan = new ResourceManager("Scheduler.SchedulerResources", typeof(SchedulerResources).Assembly);
+                }
+                return SchedulerResources.resourceMan;
+            }
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Advanced)]
+        internal static CultureInfo Culture
+        {
+            get
+            {
+                return SchedulerResources.resourceCulture;
+            }
+            set
+            {
+                SchedulerResources.resourceCulture = value;
+            }
+        }
+
+        internal static string AddressTypeA
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("AddressTypeA", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string AddressTypeL
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("AddressTypeL", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string AddressTypeN
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("AddressTypeN", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string AddressTypeP
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("AddressTypeP", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ByteSizeCrc
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ByteSizeCrc", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ByteSizeNone
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ByteSizeNone", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ByteSizeParity
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ByteSizeParity", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DataNodeMonitoringControlCyclesHeader
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DataNodeMonitoringControlCyclesHeader", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DataNodeMonitoringTextHeader
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DataNodeMonitoringTextHeader", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DeviceNotCommunicatingWith0
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DeviceNotCommunicatingWith0", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DeviceNotFound
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DeviceNotFound", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string EscapedSequence
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("EscapedSequence", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string FileLoadedSuccessfully
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("FileLoadedSuccessfully", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string FileNotLoaded
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("FileNotLoaded", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string NodeCommunicatingReceived
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("NodeCommunicatingReceived", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ResponderNodeNotCommunicating
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ResponderNodeNotCommunicating", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ScheduleLoaded
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ScheduleLoaded", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ScheduleNotLoadedSuccessfully
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ScheduleNotLoadedSuccessfully", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ScheduleNotRunCompletely
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ScheduleNotRunCompletely", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ScheduleRunCompletely
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ScheduleRunCompletely", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ScheduleRunTimedOut
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ScheduleRunTimedOut", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ScheduleRunTimedOutOn
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ScheduleRunTimedOutOn", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string SchedulerFileCorrect
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("SchedulerFileCorrect", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string SchedulerFileIncorrect
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("SchedulerFileIncorrect", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ThereWasAnErrorGettingInformationFromTheFile
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ThereWasAnErrorGettingInformationFromTheFile", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ThereWereNoResponses
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ThereWereNoResponses", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string TransactionIdMismatch
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("TransactionIdMismatch", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string TransactionIdMissing
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("TransactionIdMissing", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ActivityCheckSchedulerFileActivity_InfiniteLoop
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ActivityCheckSchedulerFileActivity_InfiniteLoop", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ActivityCheckSchedulerFileActivity_Paths
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ActivityCheckSchedulerFileActivity_Paths", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ActivityCheckSchedulerFileActivity_SchedulerFiles
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ActivityCheckSchedulerFileActivity_SchedulerFiles", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ActivityCheckSchedulerFileActivity_SchedulerSWFile
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ActivityCheckSchedulerFileActivity_SchedulerSWFile", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ActivityCheckSchedulerFileActivity_SchedulerSWFile_Empty
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ActivityCheckSchedulerFileActivity_SchedulerSWFile_Empty", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ActivityCheckSchedulerFileActivity_SchedulerSWFile_Success
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ActivityCheckSchedulerFileActivity_SchedulerSWFile_Success", SchedulerResources.resourceCulture);
+            }
+        }
+    }
+}
