@@ -151,7 +151,7 @@ namespace Scheduler
                     // Write and copy items need a traceability session first; execution then
                     // starts on a new thread from OnSessionStarted. Otherwise the executor thread
                     // starts directly.
-                    if (Schedule.ScheduleItems.OfType<DcItem>().Any(item => item.ItemType == DcItem.DcItemType.DataContainerWrite || item.ItemType == DcItem.DcItemType.DataContainerCopy))
+                    if (Schedule.ScheduleItems.OfType<DcItem>().Any(item => item.ItemType == DcItem.DcItemType.Write || item.ItemType == DcItem.DcItemType.Copy))
                     {
                         _traceability.SessionStarted += OnSessionStarted;
                         _traceability.StartSession(_devLayer.SelectedDevice, TraceabilityProgrammerType.Scheduler, false);
@@ -477,18 +477,18 @@ namespace Scheduler
             }
             switch (item.ItemType)
             {
-                case DcItem.DcItemType.DataContainerRead:
+                case DcItem.DcItemType.Read:
                     _devLayer.MemBankLoader.DataContainerRead(selectedNode, item.Dc, item.Field, OnDataContainerRead, TransactionIdAssigned);
                     break;
 
-                case DcItem.DcItemType.DataContainerWrite:
+                case DcItem.DcItemType.Write:
                     _devLayer.MemBankLoader.DataContainerWriteArray(selectedNode, item.Dc, item.Field, item.DataArray, null);
                     break;
 
                 // Copy is synchronous: the executor thread blocks on the wait pulse until
                 // OnCopyDataRead stores the data, then writes it to the target container. A failed
                 // read clears _running so the write is skipped.
-                case DcItem.DcItemType.DataContainerCopy:
+                case DcItem.DcItemType.Copy:
                     _devLayer.MemBankLoader.DataContainerRead(selectedNode, item.Dc, item.Field, OnCopyDataRead, null);
                     _waitPulse.Wait();
                     if (!_running) return;
@@ -497,7 +497,7 @@ namespace Scheduler
 
                 // Verify also blocks until OnVerifyDataRead has compared the read data with the
                 // expected array and pulsed.
-                case DcItem.DcItemType.DataContainerVerify:
+                case DcItem.DcItemType.Verify:
                     _dataToVerify = item.DataArray;
                     _devLayer.MemBankLoader.DataContainerRead(selectedNode, item.Dc, item.Field, OnVerifyDataRead, null);
                     _waitPulse.Wait();
@@ -522,7 +522,7 @@ namespace Scheduler
         private void OnCopyDataRead(object sender, DataChangedEventArgs args)
         {
             CommunicationMessage key = args.CommunicationMessage;
-            if (key.Result != Result.OK)
+            if (key.Result != Result.Ok)
             {
                 string message = SchedulerResources.he;
                 ScheduleStopped(message);
@@ -544,7 +544,7 @@ namespace Scheduler
             if (BitConverter.IsLittleEndian) Array.Reverse(key.Data);
             // A mismatch or a non-OK result stops the schedule; the pulse is always sent so the
             // waiting executor thread is released either way.
-            if (!key.Data.SequenceEqual(_dataToVerify) || key.Result != Result.OK) // verify fail
+            if (!key.Data.SequenceEqual(_dataToVerify) || key.Result != Result.Ok) // verify fail
             {
                 ScheduleStopped(SchedulerResources.ik);
                 _running = false;
@@ -595,28 +595,28 @@ namespace Scheduler
                 cmdId = key.Cmd[0];
                 if (GetCommandIds(COMMAND_TYPE).Contains(cmdId))
                 {
-                    if (key.Result == Result.OK)
+                    if (key.Result == Result.Ok)
                     {
                         // Response bytes are reversed in place on little-endian hosts, so the data
                         // passed to ScheduleItemExecuted is the reversed array.
                         if (BitConverter.IsLittleEndian && key.Data != null) Array.Reverse(key.Data);
                         data.TransactionItem.Response = key.Data != null ? BitConverter.ToString(key.Data) : Empty;
                     }
-                    else if (key.Result == Result.Timeout)
-                        data.TransactionItem.Response = Result.Timeout.ToString();
+                    else if (key.Result == Result.TimeoutError)
+                        data.TransactionItem.Response = Result.TimeoutError.ToString();
                     else
                         data.TransactionItem.Response = Empty;
                 }
             }
             else if (commandType == DC_READ_TYPE)
             {
-                if (key.Result == Result.OK)
+                if (key.Result == Result.Ok)
                 {
                     if (BitConverter.IsLittleEndian && key.Data != null) Array.Reverse(key.Data);
                     data.TransactionItem.Response = key.Data != null ? BitConverter.ToString(key.Data) : Empty;
                 }
-                else if (key.Result == Result.Timeout)
-                    data.TransactionItem.Response = Result.Timeout.ToString();
+                else if (key.Result == Result.TimeoutError)
+                    data.TransactionItem.Response = Result.TimeoutError.ToString();
                 else
                     data.TransactionItem.Response = Empty;
             }

@@ -519,5 +519,237 @@ namespace Scheduler
                 return SchedulerResources.ResourceManager.GetString("ActivityCheckSchedulerFileActivity_SchedulerSWFile_Success", SchedulerResources.resourceCulture);
             }
         }
+
+        internal static string Loading
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("Loading", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string Executing
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("Executing", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogSchedulerFileHasFailed
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogSchedulerFileHasFailed", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogLoadSchedulerFileHasFailed
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogLoadSchedulerFileHasFailed", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultFailedString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultFailedString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultNackString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultNackString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultNotImplementedString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultNotImplementedString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultNotInvalidAttributeString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultNotInvalidAttributeString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultNotTimeoutErrorString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultNotTimeoutErrorString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultNotOKString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultNotOKString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultNotNoneString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultNotNoneString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultNotBusyString
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultNotBusyString", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultOKMessage
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultOKMessage", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string LogScheduleResultErrorMessage
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("LogScheduleResultErrorMessage", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DcParseTooManyData
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DcParseTooManyData", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DcSetFromListError
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DcSetFromListError", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DcParseError
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DcParseError", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string DcParseTooBig
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("DcParseTooBig", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string FileVersionNotSupported
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("FileVersionNotSupported", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string MoveUpTheListErrorMsg
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("MoveUpTheListErrorMsg", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string OnForLoopChangedErrorMsg
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("OnForLoopChangedErrorMsg", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string OnBeginForLoopChangedErrorMsg
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("OnBeginForLoopChangedErrorMsg", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string hh
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("hh", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string hj
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("hj", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string hq
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("hq", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string hn
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("hn", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string hf
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("hf", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string he
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("he", SchedulerResources.resourceCulture);
+            }
+        }
+
+        internal static string ik
+        {
+            get
+            {
+                return SchedulerResources.ResourceManager.GetString("ik", SchedulerResources.resourceCulture);
+            }
+        }
     }
 }

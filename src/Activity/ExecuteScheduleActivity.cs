@@ -12,8 +12,8 @@ namespace Scheduler.Activity
 {
     /// <summary>
     /// Runs the schedules loaded by the load step against the root of the current network layout,
-    /// logging each query result and finishing the step once the recurring schedule reports its
-    /// state change.
+    /// logging each query result and finishing the step once the last schedule in the dictionary
+    /// has stopped.
     /// </summary>
     public class ExecuteScheduleActivity : ActivitiesInterface.Activity
     {
@@ -75,13 +75,14 @@ namespace Scheduler.Activity
                     switch (item.Key)
                     {
                         // A one-shot schedule is started and the loop moves on without waiting.
+                        // All executors share one command catalogue, so either one's query ids
+                        // filter the logged results.
                         case ScheduleFileTypes.SingleShot:
+                            _runningExecutor = item.Value;
                             RunSchedule(item.Value);
                             break;
 
                         case ScheduleFileTypes.Schedule:
-                            // Only the recurring schedule sets the executor whose query ids filter
-                            // the logged results.
                             _runningExecutor = item.Value;
                             RunSchedule(item.Value);
                             // Blocks until the state-changed handler pulses for the last executor
@@ -188,17 +189,18 @@ namespace Scheduler.Activity
         /// </summary>
         private void OnScheduleStateChanged(object sender, EventArgs eventArgs)
         {
+            // A run also reports its start, pause and resume; only its stop matters here.
+            if (((ScheduleExecutor)sender).State != ScheduleExecutorState.Stopped) return;
+
             while (!_activityContent.ScheduleOutputEnabled) { }
 
-            // Only the last executor in the dictionary releases the wait in RunActivity.
+            // Only the last executor in the dictionary releases the wait in RunActivity, and its
+            // stop finishes the step as successful and detaches all handlers.
             if (sender == _schedulersExecutor.Last().Value)
             {
                 _waitPulse.Pulse();
+                RunSchedule(true);
             }
-
-            // Any state change from any executor finishes the step as successful and detaches all
-            // handlers.
-            RunSchedule(true);
         }
 
         private bool IsFactoryModeCommand(int cmdId)
@@ -218,8 +220,6 @@ namespace Scheduler.Activity
 
         private void OnScheduleExecuted(object sender, ScheduleItemExecutedEventArgs e)
         {
-            // With no recurring schedule loaded, _runningExecutor is null, so this call needs a
-            // schedule of that type.
             bool isFactoryCommand = IsFactoryModeCommand(e.CmdId);
             while (!_activityContent.ScheduleOutputEnabled) { }
 

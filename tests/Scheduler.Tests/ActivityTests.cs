@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ActivitiesInterface;
+using Scheduler.Activity;
+using ScheduleExample;
+using Xunit;
+
+namespace Scheduler.Tests
+{
+    public class ActivityTests
+    {
+        private readonly List<string> _log = new List<string>();
+
+        private static string SaveQueryAndCommand(string extension)
+        {
+            return TestHost.Save(TestHost.NewSchedule(new CmdItem { CmdId = 2, Data = "171" }, new CmdItem { CmdId = 1, Data = "5" }), extension);
+        }
+
+        /// <summary>
+        /// Load, check and execute, each reset and then run, as the example host runs them.
+        /// </summary>
+        private List<bool> LoadCheckAndExecute(ScheduleContent content)
+        {
+            Assert.Equal(new[] { true }, TestHost.RunStep(new LoadScheduleFileActivity(content, false), _log));
+            Assert.Equal(new[] { true }, TestHost.RunStep(new CheckSchedulerActivity(content, false), _log));
+            return TestHost.RunStep(new ExecuteScheduleActivity(content, false), _log);
+        }
+
+        [Fact]
+        public void TheLoadStepHandsOnBothSchedules()
+        {
+            var content = TestHost.NewContent(SaveQueryAndCommand(".xml"), SaveQueryAndCommand(".mos"));
+
+            Assert.Equal(new[] { true }, TestHost.RunStep(new LoadScheduleFileActivity(content, false), _log));
+
+            Assert.Equal(new[] { ScheduleFileTypes.SingleShot, ScheduleFileTypes.Schedule }, content.Schedules.Keys);
+            Assert.Equal("ReadVersion", ((CmdItem)content.Schedules[ScheduleFileTypes.SingleShot].ScheduleItems.First.Value).CmdName);
+        }
+
+        [Fact]
+        public void ARecurringFileThatIsNoScheduleFailsTheLoadWithAFormatError()
+        {
+            string path = TestHost.TempFile(".xml");
+            File.WriteAllText(path, "not a schedule");
+            var content = TestHost.NewContent(path);
+
+            Assert.Equal(new[] { false }, TestHost.RunStep(new LoadScheduleFileActivity(content, false), _log));
+
+            Assert.Equal(ExitCode.FormatError, content.LastExitCode);
+            Assert.StartsWith("Loading the schedule file has failed: ", Assert.Single(_log));
+            Assert.Empty(content.Schedules);
+        }
+
+        [Fact]
+        public void AForeignSingleShotFileFailsTheLoadBeforeTheRecurringOne()
+        {
+            string path = TestHost.TempFile(".mos");
+            File.WriteAllText(path, "not an encrypted schedule");
+            var content = TestHost.NewContent(SaveQueryAndCommand(".xml"), path);
+
+            Assert.Equal(new[] { false }, TestHost.RunStep(new LoadScheduleFileActivity(content, false), _log));
+
+            Assert.Equal(Tuple.Create("LoadingSingleShotFile", "E4101: The schedule file could not be loaded."), content.StepAndGuiMessage);
+            Assert.Empty(content.Schedules);
+        }
+
+        [Theory]
+        [InlineData(ScheduleFileTypes.Sw, "Warning")]
+        [InlineData(ScheduleFileTypes.Schedule, "Failure")]
+        public void AnEndlessLoopFailsTheCheck(ScheduleFileTypes type, string step)
+        {
+            var content = TestHost.NewContent(null);
+            content.Schedules = new Dictionary<ScheduleFileTypes, Schedule>
+            {
+                { ScheduleFileTypes.SingleShot, TestHost.NewSchedule(new BeginForItem { MaxCount = 1 }, new EndForItem()) },
+                { type, TestHost.NewSchedule(new BeginForItem(), new EndForItem()) }
+            };
+
+            Assert.Equal(new[] { false }, TestHost.RunStep(new CheckSchedulerActivity(content, false), _log));
+
+            Assert.Equal(Tuple.Create(step, "E4102: The schedule has a loop that never ends."), content.StepAndGuiMessage);
+            Assert.Equal(new[] { "E4102: The schedule has a loop that never ends." }, _log);
+        }
+
+        [Fact]
+        public void TheExecuteStepLogsQueryResultsInHexAndFinishesOnce()
+        {
+            var finishes = LoadCheckAndExecute(TestHost.NewContent(SaveQueryAndCommand(".xml")));
+
+            Assert.Equal(new[] { true }, finishes);
+            Assert.Equal(new[] { "ReadVersion: OK, data AB" }, _log);
+        }
+
+        [Fact]
+        public void TheExecuteStepFinishesWithASingleShotFileAlone()
+        {
+            var finishes = LoadCheckAndExecute(TestHost.NewContent(null, SaveQueryAndCommand(".mos")));
+
+            Assert.Equal(new[] { true }, finishes);
+            Assert.Equal(new[] { "ReadVersion: OK, data AB" }, _log);
+        }
+
+        [Fact]
+        public void TheExecuteStepFinishesWithBothFiles()
+        {
+            var finishes = LoadCheckAndExecute(TestHost.NewContent(SaveQueryAndCommand(".xml"), SaveQueryAndCommand(".xml")));
+
+            Assert.Equal(new[] { true }, finishes);
+        }
+    }
+}
