@@ -14,6 +14,8 @@ namespace ScheduleExample
     /// </summary>
     public class ScheduleContent : ILoadScheduleFileActivityContent, ICheckScheduleFileActivityContent, IExecuteScheduleActivityContent
     {
+        private volatile bool _scheduleOutputEnabled = true;
+
         public ScheduleContent(ICommunicationManager communicationManager, IDeviceLayer devLayer, string schedulerFileLocation, string singleShotSchedulerFileLocation)
         {
             CommunicationManager = communicationManager;
@@ -27,7 +29,7 @@ namespace ScheduleExample
         public IDeviceLayer DevLayer { get; }
         public string SchedulerFileLocation { get; }
         public string SingleShotSchedulerFileLocation { get; }
-        public bool ScheduleOutputEnabled => true;
+        public bool ScheduleOutputEnabled { get => _scheduleOutputEnabled; set => _scheduleOutputEnabled = value; }
         public ExitCode LastExitCode { get; set; }
         public Tuple<string, string> StepAndGuiMessage { get; set; }
         public string CurrentStep { get; private set; }

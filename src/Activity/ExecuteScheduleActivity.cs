@@ -5,6 +5,7 @@ using NetworkLayout;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Traceability;
 using Utility;
 
@@ -22,6 +23,7 @@ namespace Scheduler.Activity
         private ScheduleExecutor _runningExecutor;
         private Dictionary<ScheduleFileTypes, ScheduleExecutor> _schedulersExecutor;
         private readonly WaitPulse _waitPulse = new WaitPulse();
+        private int _finished;
 
         public ExecuteScheduleActivity(IExecuteScheduleActivityContent activityContent, bool waitForUserInput)
             : base(activityContent, waitForUserInput)
@@ -50,6 +52,7 @@ namespace Scheduler.Activity
             // never reuses event subscriptions from an earlier run.
             _activityContent.SetCurrentStep(Enum.GetName(typeof(SchedulerActivityStep), SchedulerActivityStep.ExecutingSchedulerFile));
             _schedulersExecutor = new Dictionary<ScheduleFileTypes, ScheduleExecutor>();
+            _finished = 0;
 
             foreach (KeyValuePair<ScheduleFileTypes, Schedule> item in _activityContent.Schedules)
             {
@@ -63,8 +66,9 @@ namespace Scheduler.Activity
 
         protected override void RunActivity()
         {
-            // With no schedules at all the step finishes as unsuccessful.
-            if (_activityContent.Schedules != null)
+            // With no schedules at all, none handed on or an empty dictionary, the step finishes
+            // as unsuccessful.
+            if (_activityContent.Schedules?.Count > 0)
             {
                 foreach (KeyValuePair<ScheduleFileTypes, ScheduleExecutor> item in _schedulersExecutor)
                 {
@@ -194,9 +198,9 @@ namespace Scheduler.Activity
 
             while (!_activityContent.ScheduleOutputEnabled) { }
 
-            // Only the last executor in the dictionary releases the wait in RunActivity, and its
-            // stop finishes the step as successful and detaches all handlers.
-            if (sender == _schedulersExecutor.Last().Value)
+            // Only the first stop reported by the last executor in the dictionary releases the wait
+            // in RunActivity, finishes the step as successful and detaches all handlers.
+            if (sender == _schedulersExecutor.Last().Value && Interlocked.Exchange(ref _finished, 1) == 0)
             {
                 _waitPulse.Pulse();
                 RunSchedule(true);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using ActivitiesInterface;
 using Scheduler.Activity;
 using ScheduleExample;
@@ -99,6 +100,50 @@ namespace Scheduler.Tests
 
             Assert.Equal(new[] { true }, finishes);
             Assert.Equal(new[] { "ReadVersion: OK, data AB" }, _log);
+        }
+
+        /// <summary>
+        /// With output disabled both Stopped reports, the host's from Terminate and the executor
+        /// thread's as its loop of writes ends, wait in the handler; enabled again, they race to
+        /// finish the step. A rerun after Reset finishes again.
+        /// </summary>
+        [Fact]
+        public void TerminatingARunningStepFinishesItOnceForEachRun()
+        {
+            var write = new DcItem { ItemType = DcItem.DcItemType.Write, Dc = "1", Field = "0x10", DataSize = 2, Data = "1" };
+            var content = TestHost.NewContent(TestHost.Save(TestHost.NewSchedule(new CmdItem { CmdId = 2 }, new BeginForItem { MaxCount = int.MaxValue }, write, new EndForItem()), ".xml"));
+            Assert.Equal(new[] { true }, TestHost.RunStep(new LoadScheduleFileActivity(content, false), _log));
+            Assert.Equal(new[] { true }, TestHost.RunStep(new CheckSchedulerActivity(content, false), _log));
+            var step = new ExecuteScheduleActivity(content, false);
+            var finishes = new List<bool>();
+            step.Loggable += (sender, e) => { lock (_log) _log.Add(e.Message); };
+            step.Finished += (sender, e) => { lock (finishes) finishes.Add(e.Succeeded); };
+
+            for (int run = 1; run <= 2; run++)
+            {
+                _log.Clear();
+                step.Reset();
+                var running = new Thread(step.Run);
+                running.Start();
+                Assert.True(SpinWait.SpinUntil(() => { lock (_log) return _log.Count > 0; }, TestHost.Patience), "the schedule did not start");
+                content.ScheduleOutputEnabled = false;
+                var terminating = new Thread(step.Terminate);
+                terminating.Start();
+                Thread.Sleep(300);
+                content.ScheduleOutputEnabled = true;
+                Assert.True(running.Join(TestHost.Patience) && terminating.Join(TestHost.Patience));
+                Thread.Sleep(300);
+
+                Assert.Equal(run, finishes.Count);
+            }
+        }
+
+        [Fact]
+        public void WithBothPathsEmptyTheExecuteStepFinishesOnceUnsuccessfully()
+        {
+            var finishes = LoadCheckAndExecute(TestHost.NewContent(null));
+
+            Assert.Equal(new[] { false }, finishes);
         }
 
         [Fact]
