@@ -293,10 +293,11 @@ namespace Scheduler
                 {
                     Array.Reverse(decBytes);
                 }
-                // This relies on DataSize being at most 8, the length of a ulong; larger or
-                // non-positive sizes make the start index or length invalid and Array.Copy throws.
-                int start = decBytes.Length - _dataSize;
-                Array.Copy(decBytes, start, data, 0, _dataSize);
+                // A DataSize above 8, the length of a ulong, takes all eight bytes and leaves the
+                // leading bytes of the data at zero.
+                int length = Math.Min(_dataSize, decBytes.Length);
+                int start = decBytes.Length - length;
+                Array.Copy(decBytes, start, data, _dataSize - length, length);
             }
 
             _dataCorrectlyParsed = true;

@@ -443,14 +443,15 @@ namespace Scheduler
         private void ExecuteCmdItem(CmdItem item)
         {
             CommType commType = _commManager.CurrentCommType;
-            // Commands are only allowed over a serial link. The executor is stopped and listeners
-            // are told, but the current command is still sent.
+            // Commands are only allowed over a serial link. A running executor is stopped and
+            // listeners are told; the command is not sent.
             if (commType != CommType.Serial && _running)
             {
                 Stop();
                 string message = string.Format(SchedulerResources.hn, _commManager.CurrentCommType);
                 ScheduleStopped(message);
             }
+            if (commType != CommType.Serial) return;
 
             NetworkNode selectedNode = _selectedNode;
             //if the address type is Serial, _selectedNode.Address  has already the correct value and does not need to be updated.
@@ -541,10 +542,10 @@ namespace Scheduler
         private void OnVerifyDataRead(object sender, DataChangedEventArgs args)
         {
             CommunicationMessage key = args.CommunicationMessage;
-            if (BitConverter.IsLittleEndian) Array.Reverse(key.Data);
-            // A mismatch or a non-OK result stops the schedule; the pulse is always sent so the
-            // waiting executor thread is released either way.
-            if (!key.Data.SequenceEqual(_dataToVerify) || key.Result != Result.Ok) // verify fail
+            if (BitConverter.IsLittleEndian && key.Data != null) Array.Reverse(key.Data);
+            // A mismatch, a read with no data or a non-OK result stops the schedule; the pulse is
+            // always sent so the waiting executor thread is released either way.
+            if (key.Data == null || !key.Data.SequenceEqual(_dataToVerify) || key.Result != Result.Ok) // verify fail
             {
                 ScheduleStopped(SchedulerResources.ik);
                 _running = false;

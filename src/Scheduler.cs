@@ -180,7 +180,7 @@ namespace Scheduler
 
             strExtension = strExtension.Replace(".", string.Empty);
 
-            if (strExtension.Equals(FileExtension.Mos.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture)))
+            if (strExtension.Equals(FileExtension.Mos.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase))
             {
                 return FileExtension.Mos;
             }

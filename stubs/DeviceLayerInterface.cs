@@ -1,6 +1,7 @@
 // Stand-in for the device layer (DeviceLayerInterface) of the larger program, which can't be had.
 // The device is not rebuilt: this plain stand-in keeps the bytes written to each data container
-// and field, and reads them back low byte first, as the device sends them.
+// and field, and reads them back low byte first, as the device sends them; a read of a container
+// never written fails with no data.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,7 +59,7 @@ namespace DeviceLayerInterface
             }
 
             var answer = stored == null
-                ? new CommunicationMessage(transactionId, new int[0], new byte[0], Result.Fail)
+                ? new CommunicationMessage(transactionId, new int[0], null, Result.Fail)
                 : new CommunicationMessage(transactionId, new int[0], Enumerable.Reverse(stored).ToArray(), Result.Ok);
             onRead?.Invoke(this, new DataChangedEventArgs(answer));
         }

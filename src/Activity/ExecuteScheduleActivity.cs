@@ -72,6 +72,9 @@ namespace Scheduler.Activity
             {
                 foreach (KeyValuePair<ScheduleFileTypes, ScheduleExecutor> item in _schedulersExecutor)
                 {
+                    // A schedule that failed to start has finished the step; none after it starts.
+                    if (_finished == 1) break;
+
                     // The pulse is reset before each schedule so a pulse from an earlier schedule
                     // cannot release the wait below.
                     _waitPulse.Reset();
@@ -125,20 +128,26 @@ namespace Scheduler.Activity
                 InvokeLoggableEvent(string.Format(SchedulerResources.LogSchedulerFileHasFailed, ex.Message), LoggableEventArgs.Levels.Error);
                 switch (ex)
                 {
-                    // A stopped executor marks the step aborted but does not finish it here.
+                    // A stopped executor marks the step aborted.
                     case StoppedException _:
                         _activityContent.LastExitCode = ExitCode.Aborted;
                         break;
 
-                    // An unconvertible command value in the file reports an invalid schedule file
-                    // and finishes the step as failed.
+                    // An unconvertible command value in the file reports an invalid schedule file.
                     case ConversionToBytesFromStringFailedException _:
                         _activityContent.StepAndGuiMessage = new Tuple<string, string>(Enum.GetName(typeof(SchedulerActivityStep), SchedulerActivityStep.ExecutingSchedulerFile), Languages.Languages.PrefixWithErrorNumber(Languages.Resources.ComponentStrings.Scheduler_Activity_ExecuteScheduleActivity_InvalidSchedulerFile));
-                        RunSchedule(false);
                         break;
 
                     default:
                         break;
+                }
+
+                // Any failed start finishes the step once as failed and releases the wait in
+                // RunActivity.
+                if (Interlocked.Exchange(ref _finished, 1) == 0)
+                {
+                    _waitPulse.Pulse();
+                    RunSchedule(false);
                 }
             }
         }

@@ -146,6 +146,28 @@ namespace Scheduler.Tests
             Assert.Equal(new[] { false }, finishes);
         }
 
+        /// <summary>
+        /// The executor refuses to start without a schedule; the step then finishes once, and a
+        /// recurring schedule after a refused one-shot schedule is not started.
+        /// </summary>
+        [Theory]
+        [InlineData(ScheduleFileTypes.SingleShot)]
+        [InlineData(ScheduleFileTypes.Schedule)]
+        public void AScheduleThatCannotStartFinishesTheExecuteStepOnceUnsuccessfully(ScheduleFileTypes missing)
+        {
+            var content = TestHost.NewContent(null);
+            var query = TestHost.NewSchedule(new CmdItem { CmdId = 2, Data = "1" });
+            content.Schedules = new Dictionary<ScheduleFileTypes, Schedule>
+            {
+                { ScheduleFileTypes.SingleShot, missing == ScheduleFileTypes.SingleShot ? null : query },
+                { ScheduleFileTypes.Schedule, missing == ScheduleFileTypes.Schedule ? null : query }
+            };
+
+            Assert.Equal(new[] { false }, TestHost.RunStep(new ExecuteScheduleActivity(content, false), _log));
+
+            Assert.Equal(new[] { "The schedule file has failed: hj" }, _log);
+        }
+
         [Fact]
         public void TheExecuteStepFinishesWithBothFiles()
         {

@@ -40,8 +40,10 @@ namespace Scheduler.Tests
             var item = new DcItem { Data = "258" };
 
             item.DataSize = 2;
-
             Assert.Equal(new byte[] { 1, 2 }, item.DataArray);
+
+            item.DataSize = 10;
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0, 0, 1, 2 }, item.DataArray);
         }
 
         [Fact]

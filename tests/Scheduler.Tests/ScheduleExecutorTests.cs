@@ -88,24 +88,31 @@ namespace Scheduler.Tests
         }
 
         [Fact]
-        public void ANonSerialLinkStopsTheRunAfterTheCurrentCommand()
+        public void ANonSerialLinkStopsTheRunBeforeItsFirstCommand()
         {
             _link.CurrentCommType = CommType.Ethernet;
+            int stops = 0;
+            _executor.ScheduleStateChanged += (sender, e) =>
+            {
+                if (_executor.State == ScheduleExecutorState.Stopped) Interlocked.Increment(ref stops);
+            };
 
             Run(new CmdItem { CmdId = 1 }, new CmdItem { CmdId = 0 });
-            Assert.True(SpinWait.SpinUntil(() => _executed.Count == 1, TestHost.Patience));
+            // The second stop report comes from the executor thread as it ends.
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref stops) >= 2, TestHost.Patience));
 
             Assert.Equal(new[] { "hn" }, _errors);
-            Assert.Equal(1, _executed[0].CmdId);
+            Assert.Empty(_executed);
         }
 
         [Theory]
-        [InlineData(DcType.Verify, "ik")]
-        [InlineData(DcType.Copy, "he")]
-        public void AFailedVerifyOrCopyStopsTheRun(DcType type, string message)
+        [InlineData(DcType.Verify, "0x10", "ik")]
+        [InlineData(DcType.Verify, "0x99", "ik")]
+        [InlineData(DcType.Copy, "0x99", "he")]
+        public void AFailedVerifyOrCopyStopsTheRun(DcType type, string field, string message)
         {
             Run(Dc(DcType.Write, "1", "0x10", "1,2"),
-                new DcItem { ItemType = type, Dc = "1", Field = type == DcType.Copy ? "0x99" : "0x10", DataSize = 2, Data = "1,3" },
+                new DcItem { ItemType = type, Dc = "1", Field = field, DataSize = 2, Data = "1,3" },
                 new CmdItem { CmdId = 1 });
 
             Assert.Equal(new[] { message }, _errors);

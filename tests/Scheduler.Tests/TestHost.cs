@@ -65,7 +65,8 @@ namespace Scheduler.Tests
         }
 
         /// <summary>
-        /// Resets and runs the step, waits for its end and gives every end it reported.
+        /// Resets and runs the step, waits for its end and for Run to return, and gives every end it
+        /// reported.
         /// </summary>
         public static List<bool> RunStep(ActivitiesInterface.Activity step, List<string> log)
         {
@@ -78,8 +79,10 @@ namespace Scheduler.Tests
                 finished.Set();
             };
             step.Reset();
-            step.Run();
+            var running = new Thread(step.Run);
+            running.Start();
             Assert.True(finished.Wait(Patience), step.Name + " did not finish");
+            Assert.True(running.Join(Patience), step.Name + " did not return");
             return finishes;
         }
     }
