@@ -443,13 +443,13 @@ namespace Scheduler
         private void ExecuteCmdItem(CmdItem item)
         {
             CommType commType = _commManager.CurrentCommType;
-            // Commands are only allowed over a serial link. A running executor is stopped and
-            // listeners are told; the command is not sent.
+            // Commands are only allowed over a serial link. Listeners are told and a running
+            // executor is then stopped, as a failed verify or copy does; the command is not sent.
             if (commType != CommType.Serial && _running)
             {
-                Stop();
                 string message = string.Format(SchedulerResources.hn, _commManager.CurrentCommType);
                 ScheduleStopped(message);
+                Stop();
             }
             if (commType != CommType.Serial) return;
 

@@ -24,6 +24,7 @@ namespace Scheduler.Activity
         private Dictionary<ScheduleFileTypes, ScheduleExecutor> _schedulersExecutor;
         private readonly WaitPulse _waitPulse = new WaitPulse();
         private int _finished;
+        private volatile bool _scheduleFailed;
 
         public ExecuteScheduleActivity(IExecuteScheduleActivityContent activityContent, bool waitForUserInput)
             : base(activityContent, waitForUserInput)
@@ -53,6 +54,7 @@ namespace Scheduler.Activity
             _activityContent.SetCurrentStep(Enum.GetName(typeof(SchedulerActivityStep), SchedulerActivityStep.ExecutingSchedulerFile));
             _schedulersExecutor = new Dictionary<ScheduleFileTypes, ScheduleExecutor>();
             _finished = 0;
+            _scheduleFailed = false;
 
             foreach (KeyValuePair<ScheduleFileTypes, Schedule> item in _activityContent.Schedules)
             {
@@ -117,6 +119,7 @@ namespace Scheduler.Activity
         {
             schedule.ScheduleStateChanged += OnScheduleStateChanged;
             schedule.ScheduleItemExecuted += OnScheduleExecuted;
+            schedule.ScheduleErrorMessage += OnScheduleErrorMessage;
 
             try
             {
@@ -208,12 +211,22 @@ namespace Scheduler.Activity
             while (!_activityContent.ScheduleOutputEnabled) { }
 
             // Only the first stop reported by the last executor in the dictionary releases the wait
-            // in RunActivity, finishes the step as successful and detaches all handlers.
+            // in RunActivity, finishes the step, as failed if any schedule stopped on an error, and
+            // detaches all handlers.
             if (sender == _schedulersExecutor.Last().Value && Interlocked.Exchange(ref _finished, 1) == 0)
             {
                 _waitPulse.Pulse();
-                RunSchedule(true);
+                RunSchedule(!_scheduleFailed);
             }
+        }
+
+        /// <summary>
+        /// Marks the step as failed. An executor reports its error, a failed verify or copy or a
+        /// link that is not serial, before its stop, so the finish sees the mark.
+        /// </summary>
+        private void OnScheduleErrorMessage(object sender, ScheduleStoppedEventArgs e)
+        {
+            _scheduleFailed = true;
         }
 
         private bool IsFactoryModeCommand(int cmdId)
@@ -265,6 +278,7 @@ namespace Scheduler.Activity
             {
                 item.Value.ScheduleStateChanged -= OnScheduleStateChanged;
                 item.Value.ScheduleItemExecuted -= OnScheduleExecuted;
+                item.Value.ScheduleErrorMessage -= OnScheduleErrorMessage;
             }
             if (success)
             {

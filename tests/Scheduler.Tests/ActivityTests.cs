@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using ActivitiesInterface;
+using CommLayer;
+using CommLayerInterface;
 using Scheduler.Activity;
 using ScheduleExample;
 using Xunit;
@@ -166,6 +168,22 @@ namespace Scheduler.Tests
             Assert.Equal(new[] { false }, TestHost.RunStep(new ExecuteScheduleActivity(content, false), _log));
 
             Assert.Equal(new[] { "The schedule file has failed: hj" }, _log);
+        }
+
+        /// <summary>
+        /// A schedule that the executor stops on an error, here a verify of a container never
+        /// written or a link that is not serial, finishes the step as failed.
+        /// </summary>
+        [Theory]
+        [InlineData(CommType.Serial)]
+        [InlineData(CommType.Ethernet)]
+        public void AScheduleStoppedOnAnErrorFinishesTheExecuteStepUnsuccessfully(CommType link)
+        {
+            var verify = new DcItem { ItemType = DcItem.DcItemType.Verify, Dc = "1", Field = "0x10" };
+            var content = TestHost.NewContent(TestHost.Save(TestHost.NewSchedule(new CmdItem { CmdId = 2 }, verify), ".xml"));
+            ((CommunicationManager)content.CommunicationManager).CurrentCommType = link;
+
+            Assert.Equal(new[] { false }, LoadCheckAndExecute(content));
         }
 
         [Fact]
