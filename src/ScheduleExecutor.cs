@@ -121,7 +121,7 @@ namespace Scheduler
             {
                 var commands = GetCommands;
                 if (commands == null) return new List<string>();
-                return (from c in commands.CommandsTable.AsEnumerable() group c by c.Field<string>("CMD_TYPE") into g select g.Key).ToList();
+                return (from c in commands.CommandsTable.AsEnumerable() group c by c.Field<string>(CMD_TYPE_FIELD_NAME) into g select g.Key).ToList();
             }
         }
 
@@ -158,7 +158,7 @@ namespace Scheduler
                     }
                     else
                     {
-                        var t = new Thread(() => StartScheduleExecution(this.Schedule));
+                        var t = new Thread(() => StartScheduleExecution(Schedule));
                         t.Name = "Schedule Executor";
                         t.Start();
                     }
@@ -197,7 +197,7 @@ namespace Scheduler
             Dictionary<int, string> dictionary = new Dictionary<int, string>();
             // Duplicate command ids in the table make Add throw.
             foreach (DataRow row in commands.CommandsTable.Rows)
-                dictionary.Add((int)row["CMD_ID"], (string)row["CMD_NAME"]);
+                dictionary.Add((int)row[CMD_ID_FIELD_NAME], (string)row[CMD_NAME_FIELD_NAME]);
 
             return dictionary;
         }
@@ -244,10 +244,10 @@ namespace Scheduler
         }
 
 
-        private void OnCommandResponse(CommunicationMessage key)
+        private void OnCommandResponse(CommunicationMessage message)
         {
-            if (key == null) return;
-            HandleResponse(key);
+            if (message == null) return;
+            HandleResponse(message);
         }
 
 
@@ -385,16 +385,16 @@ namespace Scheduler
                     {
                         if (pos == 0)
                         {
-                            var cinitem = prevItem.Value as BeginForItem;
+                            var beginForItem = prevItem.Value as BeginForItem;
                             // The counter is incremented before comparing, so MaxCount 3 runs the
                             // body three times: counts 1 and 2 jump back, count 3 resets to 0 and
                             // falls through. A MaxCount of 0 or 1 never equals a count of 1
                             // jumping back only when MaxCount is at least 2.
-                            cinitem.CurrCount += 1;
-                            if (cinitem.CurrCount != cinitem.MaxCount)
+                            beginForItem.CurrCount += 1;
+                            if (beginForItem.CurrCount != beginForItem.MaxCount)
                                 return prevItem;
 
-                            cinitem.CurrCount = 0;
+                            beginForItem.CurrCount = 0;
                             return SelectedItemNode.Next;
                         }
                         else pos -= 1;
@@ -421,13 +421,13 @@ namespace Scheduler
                 // already reached and the item runs at once. The wait busy-spins without sleeping
                 // until the clock passes the start time or the schedule is stopped.
                 TimeSpan start = new TimeSpan(item.StartTime.Hour, item.StartTime.Minute, item.StartTime.Second);
-                TimeSpan tEnd = new TimeSpan(DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
-                TimeSpan dif = tEnd.Subtract(start);
+                TimeSpan now = new TimeSpan(DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+                TimeSpan dif = now.Subtract(start);
                 while (dif.Ticks < 0)
                 {
                     if (!_running) return; //manually stopped by the user
-                    tEnd = new TimeSpan(DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
-                    dif = tEnd.Subtract(start);
+                    now = new TimeSpan(DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+                    dif = now.Subtract(start);
                 }
             }
             else Thread.Sleep(item.TimeOut);
@@ -466,8 +466,7 @@ namespace Scheduler
 
         private void ExecuteDcItem(DcItem item)
         {
-            bool valid = item.IsValid();
-            if (!valid) return;
+            if (!item.IsValid()) return;
             NetworkNode selectedNode;
             if (item.AddressType == AddressType.Serial)
                 selectedNode = _selectedNode;
@@ -522,30 +521,29 @@ namespace Scheduler
 
         private void OnCopyDataRead(object sender, DataChangedEventArgs args)
         {
-            CommunicationMessage key = args.CommunicationMessage;
-            if (key.Result != Result.Ok)
+            CommunicationMessage message = args.CommunicationMessage;
+            if (message.Result != Result.Ok)
             {
-                string message = SchedulerResources.he;
-                ScheduleStopped(message);
+                ScheduleStopped(SchedulerResources.he);
                 _running = false;
             }
 
             // Data is reversed in place on little-endian hosts before being written back; a null
             // read becomes an empty array so the write never receives null.
-            if (BitConverter.IsLittleEndian && key.Data != null) Array.Reverse(key.Data);
+            if (BitConverter.IsLittleEndian && message.Data != null) Array.Reverse(message.Data);
 
-            this._dataToCopy = key.Data ?? new byte[0];
+            _dataToCopy = message.Data ?? new byte[0];
             _waitPulse.Pulse();
         }
 
 
         private void OnVerifyDataRead(object sender, DataChangedEventArgs args)
         {
-            CommunicationMessage key = args.CommunicationMessage;
-            if (BitConverter.IsLittleEndian && key.Data != null) Array.Reverse(key.Data);
+            CommunicationMessage message = args.CommunicationMessage;
+            if (BitConverter.IsLittleEndian && message.Data != null) Array.Reverse(message.Data);
             // A mismatch, a read with no data or a non-OK result stops the schedule; the pulse is
             // always sent so the waiting executor thread is released either way.
-            if (key.Data == null || !key.Data.SequenceEqual(_dataToVerify) || key.Result != Result.Ok) // verify fail
+            if (message.Data == null || !message.Data.SequenceEqual(_dataToVerify) || message.Result != Result.Ok) // verify fail
             {
                 ScheduleStopped(SchedulerResources.ik);
                 _running = false;
@@ -580,30 +578,29 @@ namespace Scheduler
         #endregion
 
         #region //helpers section     
-        private void AnalyzeResponse(TransactionIdData data, CommunicationMessage key)
+        private void AnalyzeResponse(TransactionIdData data, CommunicationMessage message)
         {
             if (!ExecuteAnalyzeConditions(data)) return;
 
-            var transactionData = data;
             string commandType = Empty, commandName = Empty;
-            GetTransactionData(transactionData, out commandType, out commandName);
+            GetTransactionData(data, out commandType, out commandName);
             int cmdId = 0;
 
             if (commandType == COMMAND_TYPE)
             {
                 // Only the first command id of the response is reported; the response text is
                 // recorded only for ids of type Command.
-                cmdId = key.Cmd[0];
+                cmdId = message.Cmd[0];
                 if (GetCommandIds(COMMAND_TYPE).Contains(cmdId))
                 {
-                    if (key.Result == Result.Ok)
+                    if (message.Result == Result.Ok)
                     {
                         // Response bytes are reversed in place on little-endian hosts, so the data
                         // passed to ScheduleItemExecuted is the reversed array.
-                        if (BitConverter.IsLittleEndian && key.Data != null) Array.Reverse(key.Data);
-                        data.TransactionItem.Response = key.Data != null ? BitConverter.ToString(key.Data) : Empty;
+                        if (BitConverter.IsLittleEndian && message.Data != null) Array.Reverse(message.Data);
+                        data.TransactionItem.Response = message.Data != null ? BitConverter.ToString(message.Data) : Empty;
                     }
-                    else if (key.Result == Result.TimeoutError)
+                    else if (message.Result == Result.TimeoutError)
                         data.TransactionItem.Response = Result.TimeoutError.ToString();
                     else
                         data.TransactionItem.Response = Empty;
@@ -611,12 +608,12 @@ namespace Scheduler
             }
             else if (commandType == DC_READ_TYPE)
             {
-                if (key.Result == Result.Ok)
+                if (message.Result == Result.Ok)
                 {
-                    if (BitConverter.IsLittleEndian && key.Data != null) Array.Reverse(key.Data);
-                    data.TransactionItem.Response = key.Data != null ? BitConverter.ToString(key.Data) : Empty;
+                    if (BitConverter.IsLittleEndian && message.Data != null) Array.Reverse(message.Data);
+                    data.TransactionItem.Response = message.Data != null ? BitConverter.ToString(message.Data) : Empty;
                 }
-                else if (key.Result == Result.TimeoutError)
+                else if (message.Result == Result.TimeoutError)
                     data.TransactionItem.Response = Result.TimeoutError.ToString();
                 else
                     data.TransactionItem.Response = Empty;
@@ -625,7 +622,7 @@ namespace Scheduler
             //fire an event that indicates that a scheduleItem has been executed
             if (ScheduleItemExecuted != null)
             {
-                ScheduleItemExecutedEventArgs args = new ScheduleItemExecutedEventArgs(commandType, commandName, cmdId, key.Data, key.Result);
+                ScheduleItemExecutedEventArgs args = new ScheduleItemExecutedEventArgs(commandType, commandName, cmdId, message.Data, message.Result);
                 ScheduleItemExecuted(this, args);
             }
         }
