@@ -117,9 +117,9 @@ namespace Scheduler
         {
             foreach (var item in _items)
             {
-                // This calls the ScheduleItem overload, so each memory bank item gets the current
-                // ShowMemoryBankDetails value. No event is raised.
-                OnItemChanged(item);
+                // Each memory bank item gets the current ShowMemoryBankDetails value. No event is
+                // raised.
+                UpdateShowMemoryBankDetails(item);
             }
         }
 
@@ -127,7 +127,7 @@ namespace Scheduler
         {
             foreach (var item in ScheduleItems)
             {
-                OnCommandChanged(item);
+                UpdateCommandName(item);
             }
         }
 
@@ -237,13 +237,13 @@ namespace Scheduler
                 // The matching loop end is found before anything is removed, because the search
                 // walks the list starting at this item's node. Both loop items are unsubscribed
                 // and removed together so a loop start is never left without its end.
-                var loop = OnForLoopChanged((item as BeginForItem));
+                var loop = FindLoopEnd(item as BeginForItem);
                 loop.PropertyChanged -= OnItemChanged;
                 ScheduleItems.Remove(loop);
             }
             else if (item is EndForItem)
             {
-                var loop = OnForLoopChanged((item as EndForItem));
+                var loop = FindLoopBegin(item as EndForItem);
                 loop.PropertyChanged -= OnItemChanged;
                 ScheduleItems.Remove(loop);
             }
@@ -252,13 +252,12 @@ namespace Scheduler
             ScheduleItems.Remove(item);
 
             // Notify changes to UI
-            OnScheduleItemChanged();
+            OnScheduleReset();
         }
 
         public void ClearAll()
         {
-            var count = ScheduleItems.Count;
-            if (count > 0)
+            if (ScheduleItems.Count > 0)
             {
                 // The foreach only unsubscribes handlers, so the list is not changed during the
                 // loop. Clear runs after the loop ends.
@@ -268,7 +267,7 @@ namespace Scheduler
                     item.PropertyChanged -= OnItemChanged;
                 }
                 ScheduleItems.Clear();
-                OnScheduleItemChanged();
+                OnScheduleReset();
             }
         }
 
@@ -287,9 +286,9 @@ namespace Scheduler
 
             var scheduleItem = ScheduleItems.ElementAt(index);
             LinkedListNode<ScheduleItem> linkedListNode;
-            var originalItem = ScheduleItems.Find(scheduleItem);
+            var itemNode = ScheduleItems.Find(scheduleItem);
 
-            linkedListNode = originalItem.Previous;
+            linkedListNode = itemNode.Previous;
 
             if (linkedListNode == null)
             {
@@ -327,8 +326,8 @@ namespace Scheduler
             ScheduleItem scheduleItem = ScheduleItems.ElementAt(index);
             ScheduleItem item;
 
-            var originalItem = ScheduleItems.Find(scheduleItem);
-            linkedListNode = originalItem.Next;
+            var itemNode = ScheduleItems.Find(scheduleItem);
+            linkedListNode = itemNode.Next;
             if (linkedListNode == null)
             {
                 throw new ArgumentNullException(SchedulerResources.MoveUpTheListErrorMsg);
@@ -455,7 +454,7 @@ namespace Scheduler
         /// <summary>
         /// Default "Item removed" implementation
         /// </summary>
-        void OnScheduleItemChanged()
+        void OnScheduleReset()
         {
             ScheduleChanged?.Invoke(this,
                 new SchedulerChangedEventArgs(SchedulerChangedEventArgs.ChangeAction.Reset));
@@ -488,7 +487,7 @@ namespace Scheduler
         /// </summary>
         /// <param name="item"></param>
         /// <returns></returns>
-        private ScheduleItem OnForLoopChanged(EndForItem item)
+        private ScheduleItem FindLoopBegin(EndForItem item)
         {
             var endLoopNode = ScheduleItems.Find(item);
 
@@ -498,16 +497,16 @@ namespace Scheduler
                 throw new ArgumentNullException(SchedulerResources.OnForLoopChangedErrorMsg);
             }
 
-            int retLoop = 0;
-            while (!(node.Value is BeginForItem) || retLoop != 0)
+            int nestedLoops = 0;
+            while (!(node.Value is BeginForItem) || nestedLoops != 0)
             {
                 if (node.Value is BeginForItem)
                 {
-                    retLoop -= 1;
+                    nestedLoops -= 1;
                 }
                 if (node.Value is EndForItem)
                 {
-                    retLoop++;
+                    nestedLoops++;
                 }
 
                 node = node.Previous;
@@ -525,7 +524,7 @@ namespace Scheduler
         /// </summary>
         /// <param name="item"></param>
         /// <returns></returns>
-        private ScheduleItem OnForLoopChanged(BeginForItem item)
+        private ScheduleItem FindLoopEnd(BeginForItem item)
         {
             var beginLoopNode = ScheduleItems.Find(item);
 
@@ -535,16 +534,16 @@ namespace Scheduler
                 throw new ArgumentNullException(SchedulerResources.OnBeginForLoopChangedErrorMsg);
             }
 
-            int retLoop = 0;
-            while (!(node.Value is EndForItem) || retLoop != 0)
+            int nestedLoops = 0;
+            while (!(node.Value is EndForItem) || nestedLoops != 0)
             {
                 if (node.Value is BeginForItem)
                 {
-                    retLoop++;
+                    nestedLoops++;
                 }
                 if (node.Value is EndForItem)
                 {
-                    retLoop -= 1;
+                    nestedLoops -= 1;
                 }
 
                 node = node.Next;
@@ -579,7 +578,7 @@ namespace Scheduler
         /// Update memory bank ShowDetails flag
         /// </summary>
         /// <param name="scheduleItem"></param>
-        private void OnItemChanged(ScheduleItem scheduleItem)
+        private void UpdateShowMemoryBankDetails(ScheduleItem scheduleItem)
         {
             var memoryBank = scheduleItem as DcItem;
             if (memoryBank != null)
@@ -592,7 +591,7 @@ namespace Scheduler
         /// Update command item commands name
         /// </summary>
         /// <param name="scheduleItem"></param>
-        private void OnCommandChanged(ScheduleItem scheduleItem)
+        private void UpdateCommandName(ScheduleItem scheduleItem)
         {
             var command = scheduleItem as CmdItem;
             if (command == null)
