@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using ActivitiesInterface;
 using Languages.Resources;
@@ -42,17 +43,17 @@ namespace Scheduler.Activity
                         // are never checked.
                         if (HasInfiniteLoop(typeSchedule.Value))
                         {
-                            CheckSWSchedule(typeSchedule);
-                            ValidateSchedule(false);
+                            ReportInfiniteLoop(typeSchedule);
+                            Finish(false);
                             return;
                         }
                     }
                 }
             }
-            ValidateSchedule(true);
+            Finish(true);
         }
 
-        private void CheckSWSchedule(System.Collections.Generic.KeyValuePair<ScheduleFileTypes, Schedule> typeSchedule)
+        private void ReportInfiniteLoop(KeyValuePair<ScheduleFileTypes, Schedule> typeSchedule)
         {
             // An endless loop in the Sw schedule is reported as a warning step, in any other
             // schedule as a failure step, but the activity finishes unsuccessfully either way.
@@ -72,7 +73,7 @@ namespace Scheduler.Activity
                 LoggableEventArgs.Levels.Error);
         }
 
-        private void ValidateSchedule(bool success)
+        private void Finish(bool success)
         {
             if (success)
             {
@@ -86,10 +87,9 @@ namespace Scheduler.Activity
 
         private bool HasInfiniteLoop(Schedule schedule)
         {
-            var scheduleItems = schedule.ScheduleItems;
             // A loop whose MaxCount is 0 counts as endless; only BeginForItem entries are checked,
             // so EndForItem pairing plays no part here.
-            if (scheduleItems.Any(x => x is BeginForItem && ((BeginForItem)x).MaxCount == 0))
+            if (schedule.ScheduleItems.Any(x => x is BeginForItem beginForItem && beginForItem.MaxCount == 0))
             {
                 return true;
             }

@@ -103,7 +103,7 @@ namespace Scheduler.Activity
             }
             else
             {
-                RunSchedule(false);
+                Finish(false);
             }
         }
 
@@ -115,15 +115,15 @@ namespace Scheduler.Activity
         /// Subscribes the handlers before starting so no early event is missed; they are removed
         /// only when the step finishes.
         /// </summary>
-        private void RunSchedule(ScheduleExecutor schedule)
+        private void RunSchedule(ScheduleExecutor executor)
         {
-            schedule.ScheduleStateChanged += OnScheduleStateChanged;
-            schedule.ScheduleItemExecuted += OnScheduleExecuted;
-            schedule.ScheduleErrorMessage += OnScheduleErrorMessage;
+            executor.ScheduleStateChanged += OnScheduleStateChanged;
+            executor.ScheduleItemExecuted += OnScheduleExecuted;
+            executor.ScheduleErrorMessage += OnScheduleErrorMessage;
 
             try
             {
-                schedule.Start(_activityContent.CommunicationManager.GetNetworkLayout(_activityContent.CommunicationManager.CurrentCommType).Root);
+                executor.Start(_activityContent.CommunicationManager.GetNetworkLayout(_activityContent.CommunicationManager.CurrentCommType).Root);
                 _activityContent.SetCurrentStep(Enum.GetName(typeof(SchedulerActivityStep), SchedulerActivityStep.WaitForSchedulerFilesExecutionToFinish));
             }
             catch (Exception ex)
@@ -150,7 +150,7 @@ namespace Scheduler.Activity
                 if (Interlocked.Exchange(ref _finished, 1) == 0)
                 {
                     _waitPulse.Pulse();
-                    RunSchedule(false);
+                    Finish(false);
                 }
             }
         }
@@ -216,7 +216,7 @@ namespace Scheduler.Activity
             if (sender == _schedulersExecutor.Last().Value && Interlocked.Exchange(ref _finished, 1) == 0)
             {
                 _waitPulse.Pulse();
-                RunSchedule(!_scheduleFailed);
+                Finish(!_scheduleFailed);
             }
         }
 
@@ -229,41 +229,31 @@ namespace Scheduler.Activity
             _scheduleFailed = true;
         }
 
-        private bool IsFactoryModeCommand(int cmdId)
-        {
-            return IsQuery(cmdId);
-        }
-
         /// <summary>
         /// A result is logged only when its command id is among the running executor's query
         /// commands.
         /// </summary>
         private bool IsQuery(int cmdId)
         {
-            IEnumerable<int> idCommands = _runningExecutor.GetCommandIds(COMMAND_TYPE_NAME);
-            return idCommands.Contains(cmdId);
+            return _runningExecutor.GetCommandIds(COMMAND_TYPE_NAME).Contains(cmdId);
         }
 
         private void OnScheduleExecuted(object sender, ScheduleItemExecutedEventArgs e)
         {
-            bool isFactoryCommand = IsFactoryModeCommand(e.CmdId);
+            bool isQuery = IsQuery(e.CmdId);
             while (!_activityContent.ScheduleOutputEnabled) { }
 
-            if (isFactoryCommand)
+            if (isQuery)
             {
-                string cmd, data;
-                cmd = data = string.Empty;
                 if (e.Result == Result.Ok)
                 {
-                    cmd = e.CmdName;
                     // A successful query with no data is logged with an empty data field.
-                    data = e.Data == null ? string.Empty : Conversion.ParseByteArrayToHexString(e.Data);
-                    InvokeLoggableEvent(string.Format(SchedulerResources.LogScheduleResultOKMessage, cmd, ConvertResultToStringMessage(e.Result), data));
+                    string data = e.Data == null ? string.Empty : Conversion.ParseByteArrayToHexString(e.Data);
+                    InvokeLoggableEvent(string.Format(SchedulerResources.LogScheduleResultOKMessage, e.CmdName, ConvertResultToStringMessage(e.Result), data));
                 }
                 else
                 {
-                    cmd = e.CmdName;
-                    InvokeLoggableEvent(string.Format(SchedulerResources.LogScheduleResultErrorMessage, cmd, ConvertResultToStringMessage(e.Result)));
+                    InvokeLoggableEvent(string.Format(SchedulerResources.LogScheduleResultErrorMessage, e.CmdName, ConvertResultToStringMessage(e.Result)));
                 }
             }
         }
@@ -272,7 +262,7 @@ namespace Scheduler.Activity
         /// Detaches the handlers from every executor before finishing, so late events cannot finish
         /// the step twice.
         /// </summary>
-        private void RunSchedule(bool success)
+        private void Finish(bool success)
         {
             foreach (KeyValuePair<ScheduleFileTypes, ScheduleExecutor> item in _schedulersExecutor)
             {

@@ -53,7 +53,7 @@ namespace Scheduler.Activity
                 else
                 {
                     // A failed one-shot load ends the step before the recurring file is tried.
-                    VerifyScheduleAndFinish(false);
+                    Finish(false);
                     return;
                 }
             }
@@ -68,12 +68,12 @@ namespace Scheduler.Activity
                 }
                 else
                 {
-                    VerifyScheduleAndFinish(false);
+                    Finish(false);
                     return;
                 }
             }
 
-            VerifyScheduleAndFinish(true);
+            Finish(true);
         }
 
         #region Private methods
@@ -118,9 +118,7 @@ namespace Scheduler.Activity
             switch (typeSchedule)
             {
                 case ScheduleFileTypes.SingleShot:
-                    var stepWhenLoadSchedulerFailed = typeSchedule == ScheduleFileTypes.SingleShot ? LoadScheduleFileActivityStep.LoadingSingleShotFile : LoadScheduleFileActivityStep.LoadingSchedulerFile;
-
-                    _activityContent.StepAndGuiMessage = new Tuple<string, string>(Enum.GetName(typeof(LoadScheduleFileActivityStep), stepWhenLoadSchedulerFailed), Languages.Languages.PrefixWithErrorNumber(Languages.Resources.ComponentStrings.Scheduler_Activity_LoadScheduleActivity_InvalidSchedulerFile));
+                    _activityContent.StepAndGuiMessage = new Tuple<string, string>(Enum.GetName(typeof(LoadScheduleFileActivityStep), LoadScheduleFileActivityStep.LoadingSingleShotFile), Languages.Languages.PrefixWithErrorNumber(Languages.Resources.ComponentStrings.Scheduler_Activity_LoadScheduleActivity_InvalidSchedulerFile));
                     break;
 
                 case ScheduleFileTypes.Schedule:
@@ -129,7 +127,7 @@ namespace Scheduler.Activity
             }
         }
 
-        private void VerifyScheduleAndFinish(bool success)
+        private void Finish(bool success)
         {
             if (success)
             {
