@@ -327,7 +327,7 @@ namespace Scheduler
             maxValue = ~max;
 
             //Confirm that the value is not larger than that.
-            return (long)(value & max) == 0;
+            return (value & max) == 0;
         }
 
         /// <summary>

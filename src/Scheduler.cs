@@ -173,14 +173,14 @@ namespace Scheduler
 
         private FileExtension GetFileType(string filePath)
         {
-            var strExtension = Path.GetExtension(filePath);
+            var extension = Path.GetExtension(filePath);
 
-            if (string.IsNullOrEmpty(strExtension))
+            if (string.IsNullOrEmpty(extension))
                 throw new FileFormatException();
 
-            strExtension = strExtension.Replace(".", string.Empty);
+            extension = extension.Replace(".", string.Empty);
 
-            if (strExtension.Equals(FileExtension.Mos.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase))
+            if (extension.Equals(FileExtension.Mos.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return FileExtension.Mos;
             }
