@@ -445,13 +445,16 @@ namespace Scheduler
             CommType commType = _commManager.CurrentCommType;
             // Commands are only allowed over a serial link. Listeners are told and a running
             // executor is then stopped, as a failed verify or copy does; the command is not sent.
-            if (commType != CommType.Serial && _running)
+            if (commType != CommType.Serial)
             {
-                string message = string.Format(SchedulerResources.hn, _commManager.CurrentCommType);
-                ScheduleStopped(message);
-                Stop();
+                if (_running)
+                {
+                    string message = string.Format(SchedulerResources.hn, _commManager.CurrentCommType);
+                    ScheduleStopped(message);
+                    Stop();
+                }
+                return;
             }
-            if (commType != CommType.Serial) return;
 
             NetworkNode selectedNode = _selectedNode;
             //if the address type is Serial, _selectedNode.Address  has already the correct value and does not need to be updated.

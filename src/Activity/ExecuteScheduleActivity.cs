@@ -145,13 +145,8 @@ namespace Scheduler.Activity
                         break;
                 }
 
-                // Any failed start finishes the step once as failed and releases the wait in
-                // RunActivity.
-                if (Interlocked.Exchange(ref _finished, 1) == 0)
-                {
-                    _waitPulse.Pulse();
-                    Finish(false);
-                }
+                // Any failed start finishes the step as failed and releases the wait in RunActivity.
+                FinishOnce(false);
             }
         }
 
@@ -210,14 +205,9 @@ namespace Scheduler.Activity
 
             while (!_activityContent.ScheduleOutputEnabled) { }
 
-            // Only the first stop reported by the last executor in the dictionary releases the wait
-            // in RunActivity, finishes the step, as failed if any schedule stopped on an error, and
-            // detaches all handlers.
-            if (sender == _schedulersExecutor.Last().Value && Interlocked.Exchange(ref _finished, 1) == 0)
-            {
-                _waitPulse.Pulse();
-                Finish(!_scheduleFailed);
-            }
+            // Only the last executor in the dictionary releases the wait in RunActivity and
+            // finishes the step, as failed if any schedule stopped on an error.
+            if (sender == _schedulersExecutor.Last().Value) FinishOnce(!_scheduleFailed);
         }
 
         /// <summary>
@@ -255,6 +245,19 @@ namespace Scheduler.Activity
                 {
                     InvokeLoggableEvent(string.Format(SchedulerResources.LogScheduleResultErrorMessage, e.CmdName, ConvertResultToStringMessage(e.Result)));
                 }
+            }
+        }
+
+        /// <summary>
+        /// Only the first call, after a failed start or the last executor's stop, releases the
+        /// wait in RunActivity and finishes the step.
+        /// </summary>
+        private void FinishOnce(bool success)
+        {
+            if (Interlocked.Exchange(ref _finished, 1) == 0)
+            {
+                _waitPulse.Pulse();
+                Finish(success);
             }
         }
 
